@@ -21,7 +21,7 @@ class Program
         string maquinaId = RegistroInicial.MachineIdentity.GetOrCreateMachineId();
         // Local time of the request. It goes into FechaSolicitudAlta, while Fecha is left null.
         DateTime FechaSolicitudAlta = DateTime.Now;
-        string connectionString = "server="+"registro.example"+
+        string connectionString = "server="+(Environment.GetEnvironmentVariable("REGISTRO_SERVER") ?? "registro.example")+
             "; port="+"3306"+
             "; database="+"poc_registroinicial"+
             "; user="+"poc"+

@@ -229,7 +229,7 @@ namespace RegistroInicial
         private static bool IsWindows()
         {
             var p = Environment.OSVersion.Platform;
-            return p == PlatformID.Win32NT || p == PlatformID.WinCE || p == PlatformID.Unix;
+            return p == PlatformID.Win32NT || p == PlatformID.WinCE;
         }
 
         private static bool IsLinux()
