@@ -24,8 +24,8 @@ class Program
         string connectionString = "server="+(Environment.GetEnvironmentVariable("REGISTRO_SERVER") ?? "registro.example")+
             "; port="+"3306"+
             "; database="+"poc_registroinicial"+
-            "; user="+"poc"+
-            "; password="+"<password>"+
+            "; user="+Environment.GetEnvironmentVariable("REGISTRO_USER")+
+            "; password="+Environment.GetEnvironmentVariable("REGISTRO_PASSWORD")+
             "; ";
 
         using (MySqlConnection conn = new MySqlConnection(connectionString))

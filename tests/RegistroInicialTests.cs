@@ -27,27 +27,36 @@ namespace RegistroInicial.Tests
         private static string StoredFile() =>
             Encoding.UTF8.GetString(Convert.FromBase64String(File.ReadAllText("machine.id.dat")));
 
-        [Fact]
-        public void SignUpInsertsOneRowWithTheAnswersAndTheMachineId()
+        // Runs the program against the local server as user poc with the given password; returns what it threw.
+        private static Exception RunProgram(string answers, string password, TextWriter output)
         {
-            string nombre = "Prueba " + Guid.NewGuid();
-            var output = new StringWriter();
             var consoleOut = Console.Out;
-            Console.SetIn(new StringReader($"{nombre}\nCalle 1\nana@example.com\n555-1234\n"));
+            Console.SetIn(new StringReader(answers));
             Console.SetOut(output);
             Environment.SetEnvironmentVariable("REGISTRO_SERVER", "localhost");
+            Environment.SetEnvironmentVariable("REGISTRO_USER", "poc");
+            Environment.SetEnvironmentVariable("REGISTRO_PASSWORD", password);
             try
             {
                 var main = typeof(MachineIdentity).Assembly.EntryPoint;
                 var error = Record.Exception(() => main.Invoke(null, new object[] { new string[0] }));
-                // Console.ReadKey at the end refuses a redirected standard input.
-                if (error != null)
-                    Assert.IsType<InvalidOperationException>(((TargetInvocationException)error).InnerException);
+                return ((TargetInvocationException)error)?.InnerException;
             }
             finally
             {
                 Console.SetOut(consoleOut);
             }
+        }
+
+        [Fact]
+        public void SignUpInsertsOneRowWithTheAnswersAndTheMachineId()
+        {
+            string nombre = "Prueba " + Guid.NewGuid();
+            var output = new StringWriter();
+            var error = RunProgram($"{nombre}\nCalle 1\nana@example.com\n555-1234\n", "<password>", output);
+            // Console.ReadKey at the end refuses a redirected standard input.
+            if (error != null)
+                Assert.IsType<InvalidOperationException>(error);
 
             Assert.Contains("1 registro(s) insertado(s) correctamente.", output.ToString());
             using (var conn = new MySqlConnection("server=localhost; database=poc_registroinicial; user=poc; password=<password>"))
@@ -68,6 +77,14 @@ namespace RegistroInicial.Tests
                     Assert.False(row.Read());
                 }
             }
+        }
+
+        [Fact]
+        public void SignUpConnectsWithThePasswordOfTheSetting()
+        {
+            var error = RunProgram("Ana\nCalle 1\nana@example.com\n555-1234\n", "otra", new StringWriter());
+
+            Assert.IsType<MySqlException>(error);
         }
 
         [Fact]

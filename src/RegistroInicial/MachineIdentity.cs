@@ -240,8 +240,7 @@ namespace RegistroInicial
 
         private static bool IsMac()
         {
-            var p = Environment.OSVersion.Platform;
-            return p == PlatformID.MacOSX || (int)p == 128;
+            return OperatingSystem.IsMacOS();
         }
     }
 }
